@@ -125,13 +125,4 @@ namespace BrisaTra
             }
         }
     }
-
-    internal enum BeeMotionState
-    {
-        Waiting,
-        FlyingIn,
-        Crawling,
-        Dying,
-        DeadWait
-    }
 }

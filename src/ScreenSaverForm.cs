@@ -253,7 +253,7 @@ namespace BrisaTra
             bee.Frame = _spriteFrames[bee.FrameStep];
             bee.WingPhase = _random.NextDouble() * Math.PI * 2.0;
             bee.FrameClock = _random.NextDouble() * 0.05;
-            bee.State = BeeMotionState.Waiting;
+            bee.State = BeeMotionState.Spawning;
             // Spawn delays are random, plus 0.07 s per index, so bees arrive staggered rather than
             // all at once.
             bee.SpawnClock = 0.20 + _random.NextDouble() * 2.80 + index * 0.07;
@@ -364,7 +364,7 @@ namespace BrisaTra
 
         private void BeginFlyingIn(Bee b)
         {
-            b.State = BeeMotionState.FlyingIn;
+            b.State = BeeMotionState.Flying;
             b.TrailReady = false;
             b.HoverGraceClock = 0.35;
             b.FrameClock = 0.0;
@@ -373,7 +373,7 @@ namespace BrisaTra
 
         private void BeginCrawling(Bee b)
         {
-            b.State = BeeMotionState.Crawling;
+            b.State = BeeMotionState.Walking;
             b.TrailReady = false;
             b.Angle = Math.Atan2(b.VY, b.VX);
             b.TargetAngle = b.Angle;
@@ -389,11 +389,11 @@ namespace BrisaTra
         {
             // Only visible, moving bees can die. Waiting bees are off screen, and dying or dead
             // ones must not restart their fall.
-            if (b.State == BeeMotionState.Dying || b.State == BeeMotionState.DeadWait || b.State == BeeMotionState.Waiting)
+            if (b.State == BeeMotionState.Falling || b.State == BeeMotionState.Dead || b.State == BeeMotionState.Spawning)
             {
                 return;
             }
-            b.State = BeeMotionState.Dying;
+            b.State = BeeMotionState.Falling;
             b.TrailReady = false;
             b.Stationary = false;
             // The same +90° offset OnPaint uses is applied here, so the spin starts from the bee's
@@ -410,7 +410,7 @@ namespace BrisaTra
 
         private void RespawnBee(Bee b)
         {
-            b.State = BeeMotionState.Waiting;
+            b.State = BeeMotionState.Spawning;
             b.TrailReady = false;
             b.SpawnClock = RandomBetween(0.35, 2.5);
             b.HoverGraceClock = 0.8;
@@ -532,7 +532,7 @@ namespace BrisaTra
         private void DepositTrail(Graphics g, Bee b, double oldX, double oldY)
         {
             if (g == null || _trailLayer == null || _settings.TrailMode == TrailMode.None) return;
-            if (b.State != BeeMotionState.Crawling || b.Stationary) return;
+            if (b.State != BeeMotionState.Walking || b.Stationary) return;
 
             double dx = b.X - oldX;
             double dy = b.Y - oldY;
@@ -640,7 +640,7 @@ namespace BrisaTra
             // vanishes in view.
             if (b.Y > Height + spriteH * 1.6)
             {
-                b.State = BeeMotionState.DeadWait;
+                b.State = BeeMotionState.Dead;
                 b.DeadClock = RandomBetween(1.0, 3.5);
             }
         }
@@ -676,7 +676,7 @@ namespace BrisaTra
             {
                 Bee b = _bees[i];
                 if (b.HoverGraceClock > 0.0) continue;
-                if (b.State != BeeMotionState.FlyingIn && b.State != BeeMotionState.Crawling) continue;
+                if (b.State != BeeMotionState.Flying && b.State != BeeMotionState.Walking) continue;
                 // The hit area is an ellipse about 58% of the scaled sprite, with a floor so tiny
                 // bees remain hittable.
                 double hitW = Math.Max(16.0, 69.0 * b.Scale * 0.58);
@@ -742,7 +742,7 @@ namespace BrisaTra
                     Bee b = _bees[i];
                     if (b.HoverGraceClock > 0.0) b.HoverGraceClock -= dt;
 
-                    if (b.State == BeeMotionState.Waiting)
+                    if (b.State == BeeMotionState.Spawning)
                     {
                         b.SpawnClock -= dt;
                         if (b.SpawnClock <= 0.0)
@@ -750,11 +750,11 @@ namespace BrisaTra
                             BeginFlyingIn(b);
                         }
                     }
-                    else if (b.State == BeeMotionState.FlyingIn)
+                    else if (b.State == BeeMotionState.Flying)
                     {
                         UpdateFlying(b, dt);
                     }
-                    else if (b.State == BeeMotionState.Crawling)
+                    else if (b.State == BeeMotionState.Walking)
                     {
                         double oldX = b.X;
                         double oldY = b.Y;
@@ -763,11 +763,11 @@ namespace BrisaTra
                         // exactly this tick's movement.
                         DepositTrail(trailGraphics, b, oldX, oldY);
                     }
-                    else if (b.State == BeeMotionState.Dying)
+                    else if (b.State == BeeMotionState.Falling)
                     {
                         UpdateDying(b, dt);
                     }
-                    else if (b.State == BeeMotionState.DeadWait)
+                    else if (b.State == BeeMotionState.Dead)
                     {
                         b.DeadClock -= dt;
                         if (b.DeadClock <= 0.0)
@@ -791,7 +791,7 @@ namespace BrisaTra
         private void DrawWingOverlay(Graphics g, Bee b, int frame)
         {
             // A paused crawler shows no wing motion.
-            if (b.State == BeeMotionState.Crawling && b.Stationary)
+            if (b.State == BeeMotionState.Walking && b.Stationary)
             {
                 return;
             }
@@ -847,7 +847,7 @@ namespace BrisaTra
             {
                 Bee b = _bees[i];
                 // Waiting and dead bees are off screen and are not drawn.
-                if (b.State == BeeMotionState.Waiting || b.State == BeeMotionState.DeadWait) continue;
+                if (b.State == BeeMotionState.Spawning || b.State == BeeMotionState.Dead) continue;
 
                 int spriteW = 69;
                 int spriteH = 90;
@@ -857,7 +857,7 @@ namespace BrisaTra
                 GraphicsState state = e.Graphics.Save();
                 e.Graphics.TranslateTransform((float)b.X, (float)b.Y);
                 float rotationDegrees;
-                if (b.State == BeeMotionState.Dying)
+                if (b.State == BeeMotionState.Falling)
                     rotationDegrees = (float)b.SpinDegrees;
                 else
                     rotationDegrees = (float)(b.Angle * 180.0 / Math.PI + 90.0);

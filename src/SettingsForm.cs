@@ -756,7 +756,7 @@ namespace BrisaTra
         private static string SavedNameForPath(string path)
         {
             if (string.IsNullOrWhiteSpace(path)) return null;
-            string folder = Path.GetFullPath(UserPresetImages.PresetFolder).TrimEnd('\\') + "\\";
+            string folder = Path.GetFullPath(UserPresetImages.PresetFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string full;
             try { full = Path.GetFullPath(path); }
             catch { return null; }

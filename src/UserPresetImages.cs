@@ -146,7 +146,7 @@ namespace BrisaTra {
             string full = Path.GetFullPath(path);
             // The trailing separator stops a sibling such as "Saved Images2" from matching the
             // prefix.
-            string root = Path.GetFullPath(PresetFolder).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(PresetFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase)) {
                 throw new InvalidOperationException("Only images saved in the Bee Flight image library can be removed here.");
             }
@@ -164,6 +164,23 @@ namespace BrisaTra {
                 name = name.Replace(invalid[i], '_');
             }
             return name.Trim();
+        }
+    }
+
+    /// <summary>
+    /// One image in the saved-image library; the lists show its Name.
+    /// </summary>
+    internal sealed class UserPresetImageInfo {
+        public readonly string Path;
+        public readonly string Name;
+
+        public UserPresetImageInfo(string path) {
+            Path = path;
+            Name = System.IO.Path.GetFileNameWithoutExtension(path);
+        }
+
+        public override string ToString() {
+            return Name;
         }
     }
 }
