@@ -46,8 +46,8 @@ static BOOL end(BOOL ok) {
  * has moved it, the one it moved). */
 static Window top_level(Display *d, Window w) {
     Window root, parent, *children;
-    if (w == moved_child) return moved_top;
     unsigned int count;
+    if (w == moved_child) return moved_top;
     while (XQueryTree(d, w, &root, &parent, &children, &count)) {
         if (children) XFree(children);
         if (parent == root || parent == 0) break;
