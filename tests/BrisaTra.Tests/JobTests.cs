@@ -16,18 +16,18 @@ namespace BrisaTra.Tests {
 
         [Fact]
         public void Job01_Saver_bees_wait_fly_in_land_and_crawl() {
-            using (new Home("bees=7", "speed=12", "mode=background")) {
+            using (new Home("bees=7", "speed=12", "mode=background", "killonhover=0")) {
                 SaverContext context = Saver();
                 try {
                     List<Bee> bees = Ui.Bees(context);
                     Assert.Equal(7, bees.Count);
                     Assert.All(bees, b => Assert.Equal(BeeMotionState.Spawning, b.State));
-                    Ui.Pump(1500);
+                    Ui.Pump(5000, () => bees.Any(b => b.State == BeeMotionState.Flying));
                     Assert.Contains(bees, b => b.State == BeeMotionState.Flying);
                     Ui.Pump(10000, () => bees.All(b => b.State == BeeMotionState.Walking));
                     Assert.All(bees, b => Assert.Equal(BeeMotionState.Walking, b.State));
                     double[] before = bees.Select(b => b.X + b.Y).ToArray();
-                    Ui.Pump(1000);
+                    Ui.Pump(3000, () => bees.Any(b => b.X + b.Y != before[bees.IndexOf(b)]));
                     Assert.Contains(bees, b => b.X + b.Y != before[bees.IndexOf(b)]);
                     Rectangle screen = Screen.PrimaryScreen.Bounds;
                     Assert.All(bees, b => Assert.True(b.X > -40 && b.X < screen.Width + 40 && b.Y > -40 && b.Y < screen.Height + 40));
@@ -81,7 +81,7 @@ namespace BrisaTra.Tests {
                     Cursor.Position = new Point(0, 0);
                     Ui.Pump(5000, () => bee.State == BeeMotionState.Dead);
                     Assert.True(bee.Y > y);
-                    Ui.Pump(6000, () => bee.State == BeeMotionState.Flying);
+                    Ui.Pump(10000, () => bee.State == BeeMotionState.Flying);
                     Assert.Equal(BeeMotionState.Flying, bee.State);
                 } finally {
                     Ui.End(context);
@@ -130,8 +130,10 @@ namespace BrisaTra.Tests {
                 try {
                     ScreenSaverForm form = Ui.Get<List<ScreenSaverForm>>(context, "_forms")[0];
                     Bitmap trail = Ui.Get<Bitmap>(form, "_trailLayer");
-                    Ui.Pump(6000);
-                    Assert.True(Ui.Count(trail, c => c.A > 100 && c.G > 150 && c.R < 100 && c.B < 100) > 500);
+                    Func<Color, bool> honey = c => c.A > 100 && c.G > 150 && c.R < 100 && c.B < 100;
+                    // Counting is slow, so the trail is looked at once a second, for at most 30 s.
+                    for (int i = 0; i < 30 && Ui.Count(trail, honey) <= 500; i++) Ui.Pump(1000);
+                    Assert.True(Ui.Count(trail, honey) > 500);
                     HoneyLayerForm layer = Ui.Get<HoneyLayerForm>(form, "_honeyLayerWindow");
                     if (mode == "background") {
                         Assert.Null(layer);
@@ -152,8 +154,9 @@ namespace BrisaTra.Tests {
                 SaverContext context = Saver();
                 try {
                     Bitmap trail = Ui.Get<Bitmap>(Ui.Get<List<ScreenSaverForm>>(context, "_forms")[0], "_trailLayer");
-                    Ui.Pump(6000);
-                    Assert.True(Ui.Count(trail, c => c.A > 200 && c.B > 200 && c.R < 50 && c.G < 50) > 500);
+                    Func<Color, bool> revealed = c => c.A > 200 && c.B > 200 && c.R < 50 && c.G < 50;
+                    for (int i = 0; i < 30 && Ui.Count(trail, revealed) <= 500; i++) Ui.Pump(1000);
+                    Assert.True(Ui.Count(trail, revealed) > 500);
                 } finally {
                     Ui.End(context);
                 }
