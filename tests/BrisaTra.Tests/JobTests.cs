@@ -30,7 +30,8 @@ namespace BrisaTra.Tests {
                     Ui.Pump(3000, () => bees.Any(b => b.X + b.Y != before[bees.IndexOf(b)]));
                     Assert.Contains(bees, b => b.X + b.Y != before[bees.IndexOf(b)]);
                     Rectangle screen = Screen.PrimaryScreen.Bounds;
-                    Assert.All(bees, b => Assert.True(b.X > -40 && b.X < screen.Width + 40 && b.Y > -40 && b.Y < screen.Height + 40));
+                    // Crawlers are held within one sprite (69x90 scaled) of the screen.
+                    Assert.All(bees, b => Assert.True(b.X >= -69 * b.Scale && b.X <= screen.Width + 69 * b.Scale && b.Y >= -90 * b.Scale && b.Y <= screen.Height + 90 * b.Scale));
                 } finally {
                     Ui.End(context);
                 }
