@@ -110,6 +110,13 @@ namespace BrisaTra {
             return Version.TryParse(value, out parsed) ? parsed : new Version(0, 0);
         }
 
+        /// <summary>
+        /// Missing parts count as zero, so "0.14.0" and "0.14.0.0" name the same release.
+        /// </summary>
+        private static Version Normalize(Version v) {
+            return new Version(v.Major, v.Minor, Math.Max(0, v.Build), Math.Max(0, v.Revision));
+        }
+
         public static BeeUpdateManifest FetchManifest() {
             string directVersion = TryVersionFromPermanentDownload();
             if (string.IsNullOrWhiteSpace(directVersion)) directVersion = TryVersionFromDownloadedInstaller();
@@ -143,7 +150,7 @@ namespace BrisaTra {
             Version current;
             if (!Version.TryParse(remoteVersion, out remote)) return false;
             if (!Version.TryParse("0.14.0", out current)) return false;
-            return remote > current;
+            return Normalize(remote) > Normalize(current);
         }
 
         public static string DownloadInstaller(BeeUpdateManifest manifest) {
@@ -177,7 +184,7 @@ namespace BrisaTra {
                 string payloadVersion = !string.IsNullOrWhiteSpace(installedVersion.ProductVersion) ? installedVersion.ProductVersion : installedVersion.FileVersion;
                 Version expected;
                 Version actual;
-                if (Version.TryParse(manifest.Version, out expected) && Version.TryParse(payloadVersion, out actual) && actual < expected) {
+                if (Version.TryParse(manifest.Version, out expected) && Version.TryParse(payloadVersion, out actual) && Normalize(actual) < Normalize(expected)) {
                     try { File.Delete(path); } catch { }
                     throw new InvalidDataException("The permanent download is serving version " + actual + " while the update check reports " + expected + ". Replace the file behind the permanent download first.");
                 }
