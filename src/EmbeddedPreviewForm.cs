@@ -77,8 +77,8 @@ namespace BrisaTra {
                     PreviewBee bee = _bees[i];
                     bee.X += bee.DX;
                     bee.Y += bee.DY;
-                    if (bee.X < 8 || bee.X > ClientSize.Width - 8) bee.DX = -bee.DX;
-                    if (bee.Y < 8 || bee.Y > ClientSize.Height - 8) bee.DY = -bee.DY;
+                    if ((bee.X < 8 && bee.DX < 0) || (bee.X > ClientSize.Width - 8 && bee.DX > 0)) bee.DX = -bee.DX;
+                    if ((bee.Y < 8 && bee.DY < 0) || (bee.Y > ClientSize.Height - 8 && bee.DY > 0)) bee.DY = -bee.DY;
                     bee.Tick++;
                     if (bee.Tick >= 2) { bee.Tick = 0; bee.Frame = (bee.Frame + 1) % 7; }
                 }

@@ -55,6 +55,27 @@ namespace BrisaTra.Tests {
         }
 
         [Fact]
+        public void Preview_bees_left_outside_a_shrunken_host_fly_back_in() {
+            using (new Home("bees=6")) {
+                Form host = new Form { ClientSize = new Size(320, 240) };
+                host.Show();
+                EmbeddedPreviewForm preview = new EmbeddedPreviewForm(host.Handle, BeeSettings.Load());
+                preview.Show();
+                host.ClientSize = new Size(200, 150);
+                Ui.Pump(1500, () => preview.ClientSize.Width < 250);
+                float outside = preview.ClientSize.Width + 100;
+                Assert.True(outside < 350);
+                object bee = Ui.Get<System.Collections.IList>(preview, "_bees")[0];
+                bee.GetType().GetField("X").SetValue(bee, outside);
+                bee.GetType().GetField("DX").SetValue(bee, 1.5f);
+                Ui.Pump(1000);
+                Assert.True(Ui.Get<float>(bee, "X") < outside - 10);
+                preview.Close();
+                host.Close();
+            }
+        }
+
+        [Fact]
         public void Settings_malformed_lines_and_values_leave_the_defaults() {
             using (new Home("=5", "bees", "bees=", "speed=fast", "honeycolor=1,2", "lastupdatecheck=-5", "fit=x")) {
                 BeeSettings s = BeeSettings.Load(), defaults = new BeeSettings();
@@ -107,6 +128,7 @@ namespace BrisaTra.Tests {
         [Theory]
         [InlineData("0.15.0", true)]
         [InlineData("0.14.0", false)]
+        [InlineData("0.14.0.0", false)]
         [InlineData("junk", false)]
         public void Only_a_higher_version_is_newer(string version, bool newer) {
             Assert.Equal(newer, BeeUpdateService.IsNewer(version));
