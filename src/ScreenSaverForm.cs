@@ -99,7 +99,7 @@ namespace BrisaTra
 
                 // TrailWidthLevel is clamped to 1..8 before it is used as a zero-based index, so
                 // an out-of-range setting cannot overrun TrailWidths.
-                _trailWidthPixels = (float)BeeSettings.TrailWidths[BeeSettings.Clamp(_settings.TrailWidthLevel, 1, 8) - 1];
+                _trailWidthPixels = BeeSettings.TrailWidths[BeeSettings.Clamp(_settings.TrailWidthLevel, 1, 8) - 1];
                 if (_settings.TrailMode == TrailMode.Honey)
                 {
                     Color honey = _settings.HoneyColor;
@@ -243,8 +243,8 @@ namespace BrisaTra
             Bee bee = new Bee();
             // SizeLevel and SpeedLevel are treated as 1-based and are not clamped here, unlike
             // TrailWidthLevel. Each bee then gets a random factor of 0.86..1.14.
-            double environmentScale = 0.4 * (BeeSettings.SizePercents[_settings.SizeLevel - 1] / 100.0);
-            bee.Scale = environmentScale * (0.86 + _random.NextDouble() * 0.28);
+            double baseScale = 0.4 * (BeeSettings.SizePercents[_settings.SizeLevel - 1] / 100.0);
+            bee.Scale = baseScale * (0.86 + _random.NextDouble() * 0.28);
             bee.WalkSpeed = BeeSettings.SpeedPixels[_settings.SpeedLevel - 1] * (0.86 + _random.NextDouble() * 0.28);
             // Flight is 3.4 to 4.5 times the walk base, never below 220 px/s, so the fly-in stays
             // brisk even at the slowest speed.
@@ -583,9 +583,8 @@ namespace BrisaTra
             g.DrawLine(_honeyPen, x1, y1, x2, y2);
 
             float offset = Math.Min(5.0f, _trailWidthPixels * 0.12f);
-            float glowOffset = Math.Min(5.0f, _trailWidthPixels * 0.12f);
             // The highlight is shifted up-left by up to 5 px, giving the trail a lit edge.
-            g.DrawLine(_honeyGlowPen, x1 - offset, y1 - glowOffset, x2 - offset, y2 - glowOffset);
+            g.DrawLine(_honeyGlowPen, x1 - offset, y1 - offset, x2 - offset, y2 - offset);
             _honeyLayerDirty = true;
 
             // About 7.5% of segments add a droplet near the segment end, scattered within ±42% of
