@@ -24,14 +24,14 @@ namespace BrisaTra {
                 catch { sourceImage = null; }
             }
             Bitmap sourceTrailImage = null;
-            if (settings.TrailMode == 2) {
+            if (settings.TrailMode == TrailMode.ImageReveal) {
                 try { sourceTrailImage = BackgroundRenderer.LoadImageCopy(settings.TrailImagePath); }
                 catch { sourceTrailImage = null; }
             }
             for (int i = 0; i < screens.Length; i++) {
                 if (settings.DisplayMode == 1) _backgrounds.Add(BackgroundRenderer.Render(screens[i].Bounds.Size, sourceImage, settings.BackgroundFit));
                 else _backgrounds.Add(null);
-                if (settings.TrailMode == 2 && sourceTrailImage != null) _revealImages.Add(BackgroundRenderer.Render(screens[i].Bounds.Size, sourceTrailImage, settings.TrailImageFit));
+                if (settings.TrailMode == TrailMode.ImageReveal && sourceTrailImage != null) _revealImages.Add(BackgroundRenderer.Render(screens[i].Bounds.Size, sourceTrailImage, settings.TrailImageFit));
                 else _revealImages.Add(null);
             }
             if (sourceImage != null) sourceImage.Dispose();

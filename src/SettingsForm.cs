@@ -901,9 +901,9 @@ namespace BrisaTra
         private void UpdateTrailControls()
         {
             bool trails = _trailMode.SelectedIndex > 0;
-            bool imageMode = _trailMode.SelectedIndex == 2;
+            bool imageMode = _trailMode.SelectedIndex == TrailMode.ImageReveal;
             _trailWidth.Enabled = trails;
-            bool honeyMode = _trailMode.SelectedIndex == 1;
+            bool honeyMode = _trailMode.SelectedIndex == TrailMode.Honey;
             if (_honeyAppearanceGroup != null) _honeyAppearanceGroup.Visible = honeyMode;
             if (_honeyColorButton != null) _honeyColorButton.Enabled = honeyMode;
             if (_honeyTransparency != null) _honeyTransparency.Enabled = honeyMode;
@@ -926,7 +926,7 @@ namespace BrisaTra
                 _trailStatus.Text = "Off: bees do not leave a persistent trail.";
                 return;
             }
-            if (effect == 1)
+            if (effect == TrailMode.Honey)
             {
                 _trailStatus.Text = "Honey Trail: bees leave your selected honey color behind their bodies. Color and transparency can be adjusted above; repeated passes naturally build coverage.";
                 return;
