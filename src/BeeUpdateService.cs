@@ -180,8 +180,8 @@ namespace BrisaTra {
             // Validate the installer's embedded version before it is launched. Without this,
             // a stale permanent-download redirect can produce a second update loop.
             try {
-                FileVersionInfo installedVersion = FileVersionInfo.GetVersionInfo(path);
-                string payloadVersion = !string.IsNullOrWhiteSpace(installedVersion.ProductVersion) ? installedVersion.ProductVersion : installedVersion.FileVersion;
+                FileVersionInfo installerVersion = FileVersionInfo.GetVersionInfo(path);
+                string payloadVersion = !string.IsNullOrWhiteSpace(installerVersion.ProductVersion) ? installerVersion.ProductVersion : installerVersion.FileVersion;
                 Version expected;
                 Version actual;
                 if (Version.TryParse(manifest.Version, out expected) && Version.TryParse(payloadVersion, out actual) && Normalize(actual) < Normalize(expected)) {

@@ -263,9 +263,9 @@ namespace BrisaTra
             try { if (Icon != null) _aboutLogo.Image = Icon.ToBitmap(); } catch { }
             aboutHeader.Controls.Add(_aboutLogo, 0, 0);
             FlowLayoutPanel aboutText = MakeVerticalFlow();
-            Label ah = MakeFlowLabel("BelleMex Bee Flight", true, 400);
-            ah.Font = new Font(SystemFonts.MessageBoxFont.FontFamily, SystemFonts.MessageBoxFont.Size + 3, FontStyle.Bold);
-            aboutText.Controls.Add(ah);
+            Label aboutTitle = MakeFlowLabel("BelleMex Bee Flight", true, 400);
+            aboutTitle.Font = new Font(SystemFonts.MessageBoxFont.FontFamily, SystemFonts.MessageBoxFont.Size + 3, FontStyle.Bold);
+            aboutText.Controls.Add(aboutTitle);
             aboutText.Controls.Add(MakeFlowLabel("Version 0.14.0", false, 400));
             aboutText.Controls.Add(MakeFlowLabel("Created and published by BelleMex Development", false, 400));
             aboutHeader.Controls.Add(aboutText, 1, 0);
