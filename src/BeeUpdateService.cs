@@ -36,7 +36,7 @@ namespace BrisaTra {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://updates.example/private-downloads/7/DOWNLOAD_TOKEN");
                 request.Method = "HEAD";
                 request.AllowAutoRedirect = true;
-                request.UserAgent = "BelleMex-Bee-Flight/0.14.0";
+                request.UserAgent = "BelleMex-Bee-Flight/" + ProductLinks.CurrentVersion;
                 request.Timeout = 12000;
                 request.ReadWriteTimeout = 12000;
                 response = (HttpWebResponse)request.GetResponse();
@@ -48,7 +48,7 @@ namespace BrisaTra {
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://updates.example/private-downloads/7/DOWNLOAD_TOKEN");
                     request.Method = "GET";
                     request.AllowAutoRedirect = true;
-                    request.UserAgent = "BelleMex-Bee-Flight/0.14.0";
+                    request.UserAgent = "BelleMex-Bee-Flight/" + ProductLinks.CurrentVersion;
                     request.AddRange(0, 0);
                     request.Timeout = 12000;
                     request.ReadWriteTimeout = 12000;
@@ -74,7 +74,7 @@ namespace BrisaTra {
                     try { File.Delete(path); } catch { }
                 }
                 using (WebClient client = new WebClient()) {
-                    client.Headers[HttpRequestHeader.UserAgent] = "BelleMex-Bee-Flight/0.14.0";
+                    client.Headers[HttpRequestHeader.UserAgent] = "BelleMex-Bee-Flight/" + ProductLinks.CurrentVersion;
                     client.DownloadFile("https://updates.example/private-downloads/7/DOWNLOAD_TOKEN", path);
                 }
                 FileInfo info = new FileInfo(path);
@@ -95,7 +95,7 @@ namespace BrisaTra {
                 EnableTls12();
                 using (WebClient client = new WebClient()) {
                     client.Encoding = Encoding.UTF8;
-                    client.Headers[HttpRequestHeader.UserAgent] = "BelleMex-Bee-Flight/0.14.0";
+                    client.Headers[HttpRequestHeader.UserAgent] = "BelleMex-Bee-Flight/" + ProductLinks.CurrentVersion;
                     string html = client.DownloadString("https://updates.example/bee-flight-screensaver");
                     Match match = Regex.Match(html ?? "", @"Version\s*(?:&nbsp;|&#160;|\s)*([0-9]+(?:\.[0-9]+){1,3})", RegexOptions.IgnoreCase);
                     return match.Success ? match.Groups[1].Value.Trim() : "";
@@ -149,7 +149,7 @@ namespace BrisaTra {
             Version remote;
             Version current;
             if (!Version.TryParse(remoteVersion, out remote)) return false;
-            if (!Version.TryParse("0.14.0", out current)) return false;
+            if (!Version.TryParse(ProductLinks.CurrentVersion, out current)) return false;
             return Normalize(remote) > Normalize(current);
         }
 
@@ -168,7 +168,7 @@ namespace BrisaTra {
             }
 
             using (WebClient client = new WebClient()) {
-                client.Headers[HttpRequestHeader.UserAgent] = "BelleMex-Bee-Flight/0.14.0";
+                client.Headers[HttpRequestHeader.UserAgent] = "BelleMex-Bee-Flight/" + ProductLinks.CurrentVersion;
                 client.DownloadFile(manifest.DownloadUrl, path);
             }
 

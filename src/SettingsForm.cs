@@ -125,7 +125,7 @@ namespace BrisaTra
             homeLink.AutoSize = true;
             homeLink.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             homeLink.Margin = new Padding(16, 14, 0, 0);
-            homeLink.LinkClicked += delegate { OpenUrl("https://vendor.example/bee-flight-screensaver"); };
+            homeLink.LinkClicked += delegate { OpenUrl(ProductLinks.ProductWebsite); };
             header.Controls.Add(homeLink, 1, 0);
             root.Controls.Add(header, 0, 0);
 
@@ -266,7 +266,7 @@ namespace BrisaTra
             Label aboutTitle = MakeFlowLabel("BelleMex Bee Flight", true, 400);
             aboutTitle.Font = new Font(SystemFonts.MessageBoxFont.FontFamily, SystemFonts.MessageBoxFont.Size + 3, FontStyle.Bold);
             aboutText.Controls.Add(aboutTitle);
-            aboutText.Controls.Add(MakeFlowLabel("Version 0.14.0", false, 400));
+            aboutText.Controls.Add(MakeFlowLabel("Version " + ProductLinks.CurrentVersion, false, 400));
             aboutText.Controls.Add(MakeFlowLabel("Created and published by BelleMex Development", false, 400));
             aboutHeader.Controls.Add(aboutText, 1, 0);
             AddPageItem(aboutPage, aboutHeader);
@@ -274,12 +274,12 @@ namespace BrisaTra
             LinkLabel companyLink = new LinkLabel();
             companyLink.Text = "vendor.example";
             companyLink.AutoSize = true;
-            companyLink.LinkClicked += delegate { OpenUrl("https://vendor.example/"); };
+            companyLink.LinkClicked += delegate { OpenUrl(ProductLinks.CompanyWebsite); };
             AddPageItem(aboutPage, companyLink);
             LinkLabel productLink = new LinkLabel();
             productLink.Text = "BelleMex Bee Flight product page";
             productLink.AutoSize = true;
-            productLink.LinkClicked += delegate { OpenUrl("https://vendor.example/bee-flight-screensaver"); };
+            productLink.LinkClicked += delegate { OpenUrl(ProductLinks.ProductWebsite); };
             AddPageItem(aboutPage, productLink);
 
             GroupBox updateGroup = MakeFlowGroup("Program updates");
@@ -295,7 +295,7 @@ namespace BrisaTra
             versionStrip.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             versionStrip.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             versionStrip.Controls.Add(MakeFlowLabel("Installed version", false, 180), 0, 0);
-            Label installedVersion = MakeFlowLabel("0.14.0", true, 180);
+            Label installedVersion = MakeFlowLabel(ProductLinks.CurrentVersion, true, 180);
             installedVersion.Margin = new Padding(14, 0, 0, 0);
             versionStrip.Controls.Add(installedVersion, 1, 0);
             AddFlowRow(updateFlow, versionStrip);
@@ -313,7 +313,7 @@ namespace BrisaTra
             updateGroup.Controls.Add(updateFlow);
             AddPageItem(aboutPage, updateGroup);
             _checkUpdateButton.Click += delegate { BeginUpdateCheck(false); };
-            websiteButton.Click += delegate { OpenUrl("https://vendor.example/bee-flight-screensaver"); };
+            websiteButton.Click += delegate { OpenUrl(ProductLinks.ProductWebsite); };
             AddPageItem(aboutPage, MakeFlowLabel("© 2026 BelleMex Development. All rights reserved.", false, 760));
 
             FlowLayoutPanel buttons = new FlowLayoutPanel();
@@ -1125,7 +1125,7 @@ namespace BrisaTra
                         }
                         else
                         {
-                            string noUpdateText = "BelleMex Bee Flight is up to date. Installed version: 0.14.0" + (manifest == null || string.IsNullOrWhiteSpace(manifest.Version) ? "" : " | Release source version: " + manifest.Version);
+                            string noUpdateText = "BelleMex Bee Flight is up to date. Installed version: " + ProductLinks.CurrentVersion + (manifest == null || string.IsNullOrWhiteSpace(manifest.Version) ? "" : " | Release source version: " + manifest.Version);
                             if (_updateStatus != null) _updateStatus.Text = noUpdateText;
                             if (!silent) MessageBox.Show(this, noUpdateText, "BelleMex Bee Flight", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         }
@@ -1192,7 +1192,7 @@ namespace BrisaTra
                     byte[] bytes;
                     using (System.Net.WebClient client = new System.Net.WebClient())
                     {
-                        client.Headers[System.Net.HttpRequestHeader.UserAgent] = "BelleMex-Bee-Flight/0.14.0";
+                        client.Headers[System.Net.HttpRequestHeader.UserAgent] = "BelleMex-Bee-Flight/" + ProductLinks.CurrentVersion;
                         bytes = client.DownloadData("https://vendor.example/uploads/logo.png");
                     }
                     Directory.CreateDirectory(BeeSettings.SettingsFolder);
